@@ -235,6 +235,7 @@ namespace STPSendLibrary
                         objEvent.PayrollTrxID = payrollTrxID;
                         objEvent.IsUpdate = isUpdate;
                         objEvent.IsFullFileReplacement = isFullFileReplacement;
+                        objEvent.DeclarationAcceptedBy = declarationAcceptedBy;
                         objEvent.EmployerPeriodW1 = (double)w1PeriodAmount;
                         objEvent.EmployerPeriodW2 = (double)w2PeriodAmount;
                         objEvent.ProductID = ProductID;
