@@ -400,11 +400,9 @@ namespace STPSendLibrary
                     if (objEvent != null)
                     {
 
-                        // The employee is looked up within this ABN's event. A fresh, unattached
-                        // record is used when there is no match, so the employee should already
-                        // have been added.
+                        // The employee is looked up within this ABN's event. With no match the call
+                        // fails, so the employee must already have been added.
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -463,7 +461,6 @@ namespace STPSendLibrary
                     {
 
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -534,7 +531,6 @@ namespace STPSendLibrary
                     {
 
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -599,7 +595,6 @@ namespace STPSendLibrary
                     {
 
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -658,7 +653,6 @@ namespace STPSendLibrary
                     {
 
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -717,7 +711,6 @@ namespace STPSendLibrary
                     {
 
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -776,7 +769,6 @@ namespace STPSendLibrary
                     {
 
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -838,7 +830,6 @@ namespace STPSendLibrary
                     {
 
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -908,7 +899,6 @@ namespace STPSendLibrary
                     {
 
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -975,7 +965,6 @@ namespace STPSendLibrary
                     {
 
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -1043,7 +1032,6 @@ namespace STPSendLibrary
                     {
 
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -1100,7 +1088,6 @@ namespace STPSendLibrary
                     {
 
                         STPEventEmpViewModel objEmp = objEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
-                        if (objEmp == null) objEmp = new STPEventEmpViewModel();
 
                         if (objEmp != null)
                         {
@@ -1365,17 +1352,8 @@ namespace STPSendLibrary
             }
             catch (Exception ex)
             {
-                // On an exception during the post, only the employee records of the first event in
-                // the list are cleared. The event itself stays in the list.
-                if (STPEvents != null)
-                {
-                    STPEventViewModel objEvent = STPEvents.Find(x => x.OrgABN == x.OrgABN);
-                    if (objEvent != null)
-                    {
-                        objEvent.EventRecords.Clear();
-                    }
-                }
-
+                // On an exception during the post, the queued events are left untouched, so the
+                // caller can retry.
                 return new Tuple<bool, string>(false, "Error Acquiring Token Silently2: " + Environment.NewLine + GetExceptionDetails(ex));
             }
         }
@@ -1558,9 +1536,9 @@ namespace STPSendLibrary
         }
 
         /// <summary>
-        /// This removes every cached user. GlobalMessage always ends as "Successfully signed out.",
-        /// even after an error, because of the last line. Only result carries the error text. With
-        /// no users cached, result is left unchanged.
+        /// This removes every cached user. GlobalMessage and result carry the success or error
+        /// text. With no users cached, GlobalMessage is "Successfully signed out." and result is
+        /// left unchanged.
         /// </summary>
         public void SignOut(ref string result)
         {
@@ -1581,7 +1559,10 @@ namespace STPSendLibrary
                     result = "Error signing-out user: " + ex.Message;
                 }
             }
-            GlobalMessage = "Successfully signed out.";
+            else
+            {
+                GlobalMessage = "Successfully signed out.";
+            }
         }
 
         /// <summary>
@@ -1596,10 +1577,12 @@ namespace STPSendLibrary
 
             string ClientId = "YOUR_CLIENT_ID";
             string tenant = "singletouchsandbox.onmicrosoft.com";
+            string tenant1 = "singletouchsandbox";
             string policySignUpSignIn = "B2C_1_singletouch";
             string authority = BaseAuthority
                             .Replace("{tenant}", tenant)
-                            .Replace("{policy}", policySignUpSignIn);
+                            .Replace("{policy}", policySignUpSignIn)
+                            .Replace("{tenant1}", tenant1);
 
             // Identifies the calling client application to the authorization server.
             PublicClientApplication _clientApp = new PublicClientApplication(ClientId, authority);

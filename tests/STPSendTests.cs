@@ -96,6 +96,10 @@ namespace STPSendLibrary.Tests
                 emp.PayeeLabourHireGrossPayment, emp.PayeeGrossPaymentsForeignEmployment, emp.PayeeGrossPaymentsJPDAForeignEmployment,
                 emp.PayeeLumpSumPaymentA, emp.PayeeLumpSumPaymentB, emp.PayeeVoluntaryAgreementGrossPayment, emp.PayeeWorkingHolidayMakerGrossPayment });
             Assert.Equal(("F", "R", true, true), (emp.PayeeEmploymentTypeCode, emp.PayeeResidencyStatus, emp.PayeeStudentLoanIndicator, emp.PayeeDeclarationAcceptanceIndicator));
+
+            string notAddedError = "";
+            Assert.False(stp.SingleTouchAddPayEventEmployeeWageAmounts("111", "E2", 1000m, 200m, 0, 0, 0, 0, 0, 0, ref notAddedError));
+            Assert.Contains("Employee: E2", notAddedError);
         }
 
         [Fact]

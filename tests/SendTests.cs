@@ -61,6 +61,20 @@ namespace STPSendLibrary.Tests
         }
 
         [Fact]
+        public async Task SendThatCannotConnectKeepsEveryQueuedEmployee()
+        {
+            string error = "";
+            STPSend stp = STPSendTests.Initialised("http://127.0.0.1:1/api/STPEvent", true, STPSendTests.NewCachePath());
+            STPSendTests.AddEvent(stp, "51824753556", "Example Pty Ltd", ref error);
+            STPSendTests.AddEmployee(stp, "51824753556", "E1", "123456782", "Jane", ref error);
+            STPSendTests.AddEvent(stp, "53004085616", "Second Pty Ltd", ref error);
+            STPSendTests.AddEmployee(stp, "53004085616", "E2", "865414088", "John", ref error);
+
+            Assert.False(await stp.MySingleTouchSendMessage());
+            Assert.Equal(new[] { 1, 1 }, stp.STPEvents.ConvertAll(x => x.EventRecords.Count));
+        }
+
+        [Fact]
         public async Task SendIsRefusedWithoutTheDeclaration()
         {
             string error = "";
