@@ -1193,17 +1193,6 @@ namespace STPSendLibrary
                 // MsalUiRequiredException means interactive sign-in is needed, and the next catch
                 // falls back to an interactive prompt.
                 result = await _clientApp.AcquireTokenSilentAsync(ApiScopes, GetUserByPolicy(_clientApp.Users, PolicySignUpSignIn), Authority, false);
-
-                string r1 = "Send1 ";
-                if (result != null)
-                {
-                    // These r1..r4 strings assemble token details that are not returned or stored
-                    // anywhere.
-                    r1 += "Name: " + result.User.Name + Environment.NewLine;
-                    r1 += string.Format("Token Expires: {0}", result.ExpiresOn.ToLocalTime()) + Environment.NewLine;
-                    r1 += "Access Token: " + result.AccessToken + Environment.NewLine;
-                }
-
             }
             catch (MsalUiRequiredException ex)
             {
@@ -1212,14 +1201,6 @@ namespace STPSendLibrary
                     // This is the interactive fallback. If it also fails, the send stops here with
                     // an error message and nothing is posted.
                     result = await _clientApp.AcquireTokenAsync(ApiScopes, GetUserByPolicy(_clientApp.Users, PolicySignUpSignIn));
-
-                    string r2 = "Send2 ";
-                    if (result != null)
-                    {
-                        r2 += "Name: " + result.User.Name + Environment.NewLine;
-                        r2 += string.Format("Token Expires: {0}", result.ExpiresOn.ToLocalTime()) + Environment.NewLine; ;
-                        r2 += "Access Token: " + result.AccessToken + Environment.NewLine;
-                    }
                 }
                 catch (MsalException msalEx)
                 {
@@ -1299,26 +1280,10 @@ namespace STPSendLibrary
 
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken);
 
-                    string r3 = "Send3 ";
-                    if (result != null)
-                    {
-                        r3 += "Name: " + result.User.Name + Environment.NewLine;
-                        r3 += string.Format("Token Expires: {0}", result.ExpiresOn.ToLocalTime()) + Environment.NewLine;
-                        r3 += "Access Token: " + result.AccessToken + Environment.NewLine;
-                    }
-
                     // The whole STPEvents list is serialized to JSON and posted. Every employer
                     // added since the last successful post goes in this one request. The call
                     // blocks on .Result inside an async method.
                     HttpResponseMessage response = client.PostAsJsonAsync(ApiEndPoint, STPEvents).Result;
-
-                    string r4 = "Send4 ";
-                    if (result != null)
-                    {
-                        r4 += "Name: " + result.User.Name + Environment.NewLine;
-                        r4 += string.Format("Token Expires: {0}", result.ExpiresOn.ToLocalTime()) + Environment.NewLine;
-                        r4 += "Access Token: " + result.AccessToken + Environment.NewLine;
-                    }
 
                     // The queued events are cleared as soon as a response arrives, whether or not
                     // the status code was a success. A failed send must be rebuilt with
@@ -1420,13 +1385,6 @@ namespace STPSendLibrary
             try
             {
                 result = await _clientApp.AcquireTokenAsync(ApiScopes, GetUserByPolicy(_clientApp.Users, PolicySignUpSignIn), behavior, string.Empty, null, Authority);
-                string r1 = "Sign In ";
-                if (result != null)
-                {
-                    r1 += "Name: " + result.User.Name + Environment.NewLine;
-                    r1 += string.Format("Token Expires: {0}", result.ExpiresOn.ToLocalTime()) + Environment.NewLine;
-                    r1 += "Access Token: " + result.AccessToken + Environment.NewLine;
-                }
             }
             catch (Exception ex)
             {
@@ -1489,13 +1447,6 @@ namespace STPSendLibrary
             try
             {
                 authResult = await _clientApp.AcquireTokenSilentAsync(ApiScopes, GetUserByPolicy(_clientApp.Users, PolicySignUpSignIn), Authority, false);
-                string r1 = "IsSigned in  = ";
-                if (authResult != null)
-                {
-                    r1 += "Name: " + authResult.User.Name + Environment.NewLine;
-                    r1 += string.Format("Token Expires: {0}", authResult.ExpiresOn.ToLocalTime()) + Environment.NewLine;
-                    r1 += "Access Token: " + authResult.AccessToken + Environment.NewLine;
-                }
             }
             catch (MsalUiRequiredException ex)
             {
@@ -1635,7 +1586,6 @@ namespace STPSendLibrary
                     client = new HttpClient();
                 }
 
-                List<STPEventViewModel> lstPayEvents = new List<STPEventViewModel>();
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken);
