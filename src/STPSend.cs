@@ -1167,8 +1167,7 @@ namespace STPSendLibrary
         public async Task<bool>MySingleTouchSendMessage()
         {
             var result= await SingleTouchSendMessage();
-            string tempresult = result.Item2;
-            GlobalMessage = tempresult;
+            GlobalMessage = result.Item2;
 
             if (result.Item1) // Success
             {
@@ -1184,7 +1183,7 @@ namespace STPSendLibrary
         /// Token acquisition and the post are in separate try blocks, so that token failures and
         /// post failures give different messages and different effects on the queued events.
         /// </summary>
-        async private Task<Tuple<bool, string>> SendSTPMessage()
+        private async Task<Tuple<bool, string>> SendSTPMessage()
         {
             AuthenticationResult result = null;
             try
@@ -1194,7 +1193,7 @@ namespace STPSendLibrary
                 // falls back to an interactive prompt.
                 result = await _clientApp.AcquireTokenSilentAsync(ApiScopes, GetUserByPolicy(_clientApp.Users, PolicySignUpSignIn), Authority, false);
             }
-            catch (MsalUiRequiredException ex)
+            catch (MsalUiRequiredException)
             {
                 try
                 {
@@ -1333,8 +1332,7 @@ namespace STPSendLibrary
         public async Task<bool> MySignIn2()
         {
             var result = await MySignIn();
-            string tempresult = result.Item2;
-            GlobalMessage = tempresult;
+            GlobalMessage = result.Item2;
             if (result.Item1) // Success
             {
                 return true;
@@ -1474,8 +1472,7 @@ namespace STPSendLibrary
         public async Task<bool> MyIsSignedIn()
         {
             var result = await IsSignedIn();
-            string tempresult = result.Item2;
-            GlobalMessage = tempresult;
+            GlobalMessage = result.Item2;
             if (result.Item1) // Success
             {
                 return true;
@@ -1639,8 +1636,7 @@ namespace STPSendLibrary
             // If the segment is not valid Base64 after padding, this throws a FormatException.
             // That exception propagates to whichever token call was looking up the user.
             var byteArray = Convert.FromBase64String(s);
-            var decoded = Encoding.UTF8.GetString(byteArray, 0, byteArray.Count());
-            return decoded;
+            return Encoding.UTF8.GetString(byteArray);
         }
 
         /// <summary>
